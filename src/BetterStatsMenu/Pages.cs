@@ -409,6 +409,82 @@ internal static partial class Pages
     }
 
     /// <summary>
+    /// Rewrites the navigator's list for the active menu: for each ticked page in the menu's order,
+    /// its panels; then the game's own panels other than its stats and spells panels, and not
+    /// ours, in their own order. An unchanged list is left alone. A page that leaves the list is
+    /// hidden, and if it was the one showing, the list's first page is shown.
+    /// </summary>
+    static void SyncNavigator()
+    {
+        var list = _navigator.statPanels;
+        var ordered = new List<StatPanel>();
+        foreach (var (kind, on) in Active.Pages)
+        {
+            if (!on) continue;
+            foreach (var panel in PanelsFor(kind))
+                if (panel != null && !ordered.Exists(p => p.Pointer == panel.Pointer)) ordered.Add(panel);
+        }
+        for (int i = 0; i < list.Count; i++)
+        {
+            var panel = list[i];
+            if (panel == null || panel.Pointer == _playerPanel.Pointer || panel.Pointer == _spellsPanel.Pointer || IsOurs(panel)) continue;
+            ordered.Add(panel);
+        }
+
+        bool same = ordered.Count == list.Count;
+        for (int i = 0; same && i < ordered.Count; i++)
+            same = list[i] != null && list[i].Pointer == ordered[i].Pointer;
+        if (same) return;
+
+        nint current = CurrentPointer();
+        for (int i = 0; i < list.Count; i++)
+        {
+            var panel = list[i];
+            if (panel != null && !ordered.Exists(p => p.Pointer == panel.Pointer)) panel.gameObject.SetActive(false);
+        }
+        list.Clear();
+        foreach (var panel in ordered) list.Add(panel);
+        if (current != 0 && ordered.Count > 0 && !ordered.Exists(p => p.Pointer == current)) _navigator.ShowPanel(ordered[0]);
+    }
+
+    /// <summary>
+    /// While the overlay shows, remembers the page showing for the menu showing: the extra menu
+    /// Hotkeys opened, or else the active menu, which the game's own stats key opened.
+    /// </summary>
+    static void TrackPages(bool showing)
+    {
+        if (!showing)
+        {
+            _showing = null;
+            return;
+        }
+        _showing ??= Active;
+        nint current = CurrentPointer();
+        if (current != 0) LastPage[_showing.Id] = current;
+    }
+
+    /// <summary>
+    /// Shows the page this menu was last on, if that page is still in the navigator's list.
+    /// </summary>
+    static void RestorePage(StatsMenu menu)
+    {
+        if (LastPage.TryGetValue(menu.Id, out var last)) ShowPointer(last);
+    }
+
+    /// <summary>
+    /// While the overlay shows, keeps the previous-page prompt beside the game's next prompt and
+    /// steps back one page when the previous-page action was pressed this frame, unless the press
+    /// is the key holding the menu open.
+    /// </summary>
+    static void Navigation(bool showing)
+    {
+        if (!showing) return;
+        FindActions();
+        UpdatePrompts();
+        if (_prevPage is not null && _prevPage.WasPressedThisFrame() && !ActionIsMenuKey(_prevPage)) Step(-1);
+    }
+
+    /// <summary>
     /// The cloned previous-page prompt and the input actions found by FindActions.
     /// </summary>
     static GameObject _prevPicture;
@@ -793,6 +869,48 @@ internal static partial class Pages
     }
 
     /// <summary>
+    /// With Show Portraits on and a page of a player's set showing, shows that player's portrait
+    /// (made once, PortraitSize square, framed where the game has the stroke sprite) at the title's
+    /// left and pushes the title's margin to make room. On other pages, or with the setting off,
+    /// the portrait hides and the margin goes back. A new title text has its margin saved first.
+    /// </summary>
+    static void UpdatePortrait(TMP_Text title, PlayerSet shownSet)
+    {
+        if (_marginText == null || _marginText.Pointer != title.Pointer)
+        {
+            _marginText = title;
+            _titleMargin = title.margin;
+            _pushed = false;
+        }
+
+        var id = shownSet?.Id;
+        var sprite = BetterStatsMenuMod.Portraits.Value && id != null ? id.WizardPortrait : null;
+        if (sprite == null)
+        {
+            if (_portrait != null && _portrait.gameObject.activeSelf) _portrait.gameObject.SetActive(false);
+            Push(title, 0f);
+            return;
+        }
+
+        if (_portrait == null)
+        {
+            _portrait = new GameObject("BSM_Portrait").AddComponent<Image>();
+            var rt = _portrait.rectTransform;
+            rt.SetParent(title.transform, false);
+            rt.anchorMin = rt.anchorMax = new Vector2(0f, 0.5f);
+            rt.pivot = new Vector2(0f, 0.5f);
+            rt.sizeDelta = new Vector2(PortraitSize, PortraitSize);
+            rt.anchoredPosition = new Vector2(_titleMargin.x, 0f);
+            _portrait.preserveAspect = true;
+            _portrait.raycastTarget = false;
+            Frame(rt, "ui_stroke", 8f);
+        }
+        _portrait.sprite = sprite;
+        if (!_portrait.gameObject.activeSelf) _portrait.gameObject.SetActive(true);
+        Push(title, PortraitSize + 16f);
+    }
+
+    /// <summary>
     /// Fallback rows used by FillStatLines when the catalog is empty; the names pass through Tr.T.
     /// </summary>
     static readonly (StatType type, string name)[] SpellStatNames =
@@ -913,6 +1031,88 @@ internal static partial class Pages
         foreach (var spell in spells.Values) total += spell.Dps;
         var value = FindText(set.TotalDps, "Value_Text");
         if (value != null) value.text = total.ToString("#,0", CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// Fills the stat lines of every spell entry of the set, on its spells panel and its extra
+    /// pages, and grows each entry down to the bottom of its last line slot (one line step below
+    /// its Time row when it has none, as the game lays it out). The entries are laid top to bottom
+    /// with BlockGap between them; one that would pass PageHeight starts the next page. The extra
+    /// pages are made or removed to match, and each entry is moved onto its page and placed.
+    /// </summary>
+    static void UpdateSpellPages(PlayerSet set, Dictionary<SpellType, CachedSpellStat> spells, IPlayerStats stats)
+    {
+        var entries = new List<SpellStatsEntry>();
+        var panels = new List<StatPanel> { set.Spells };
+        panels.AddRange(set.SpellPages);
+        foreach (var panel in panels)
+        {
+            if (panel == null) continue;
+            for (int i = 0; i < panel.transform.childCount; i++)
+            {
+                var entry = panel.transform.GetChild(i).GetComponent<SpellStatsEntry>();
+                if (entry != null && entry.gameObject.activeSelf) entries.Add(entry);
+            }
+        }
+
+        var placed = new List<(SpellStatsEntry entry, int page, float top)>();
+        int page = 0;
+        float top = 0f;
+        foreach (var entry in entries)
+        {
+            spells.TryGetValue(entry.spellType, out var spell);
+            int slots = FillStatLines(entry, entry.spellType, spell, set.Spells);
+            var rt = entry.GetComponent<RectTransform>();
+            var time = entry.transform.Find("Time")?.GetComponent<RectTransform>();
+            if (time != null) rt.sizeDelta = new Vector2(rt.sizeDelta.x, -time.anchoredPosition.y + (slots + 2) * LineStep);
+
+            float height = rt.sizeDelta.y;
+            if (top > 0f && top + height > PageHeight)
+            {
+                page++;
+                top = 0f;
+            }
+            placed.Add((entry, page, top));
+            top += height + BlockGap;
+        }
+
+        EnsurePageCount(set.SpellPages, page, StatPanelType.SpellStats, $"BSM_T{set.Slot}_Spells", set.Spells);
+        foreach (var (entry, onPage, y) in placed)
+        {
+            var panel = onPage == 0 ? set.Spells : set.SpellPages[onPage - 1];
+            if (entry.transform.parent != panel.transform) entry.transform.SetParent(panel.transform, false);
+            var rt = entry.GetComponent<RectTransform>();
+            rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, -y);
+        }
+    }
+
+    /// <summary>
+    /// The pause menu's spell stat rows, one per stat type in the game's order, with their icons
+    /// and titles; cached once found. Rows outside a loaded scene (assets) don't count. While none
+    /// is found the list is empty, and the search runs again at most every 5 seconds.
+    /// </summary>
+    static List<CatalogRow> Catalog()
+    {
+        if (_catalog is { Count: > 0 }) return _catalog;
+        _catalog ??= [];
+        if (Time.unscaledTime < _nextCatalogTry) return _catalog;
+        _nextCatalogTry = Time.unscaledTime + 5f;
+
+        foreach (var entry in Resources.FindObjectsOfTypeAll<BaseSpellStatEntry>())
+        {
+            if (entry == null || !entry.gameObject.scene.IsValid() || _catalog.Exists(r => r.Type == entry.statType)) continue;
+            var title = entry.statTitle;
+            _catalog.Add(new CatalogRow
+            {
+                Type = entry.statType,
+                Icon = entry.statIcon != null ? entry.statIcon.sprite : null,
+                Title = title != null && !string.IsNullOrEmpty(title.text) ? title.text : entry.statType.ToString(),
+                TitleText = title != null ? title.GetComponent<LocalizeStringEvent>() : null,
+                Entry = entry,
+            });
+        }
+        if (_catalog.Count > 0) BetterStatsMenuMod.Log.Msg($"spell stat rows from the pause menu: {_catalog.Count}");
+        return _catalog;
     }
 
     /// <summary>
@@ -1347,6 +1547,45 @@ internal static partial class Pages
     }
 
     /// <summary>
+    /// Lists the scrolls of the set's player, each a row made from one of the set's stat rows, with
+    /// its icon, localized name and filled-in description, stacked with RelicGap onto as many
+    /// pages as PageHeight allows. Rows past the count hide. Not wanted, or no scrolls (or no stat
+    /// row to copy), leaves no scroll page.
+    /// </summary>
+    static void UpdateRelicPages(PlayerSet set, bool wanted)
+    {
+        var template = LastActiveRow(set.Stats.transform);
+        var relics = wanted && template != null ? RelicsOf(set.Id) : [];
+
+        var placed = new List<(RectTransform row, int page, float top)>();
+        int page = 0;
+        float top = 0f;
+        for (int i = 0; i < relics.Count; i++)
+        {
+            var relic = relics[i];
+            var (row, height) = RelicRow(set, i, template, relic.ArtifactIcon, Localize(relic.ArtifactName), Describe(relic));
+            if (top > 0f && top + height > PageHeight)
+            {
+                page++;
+                top = 0f;
+            }
+            placed.Add((row, page, top));
+            top += height + RelicGap;
+        }
+        HideRelicRowsFrom(set, relics.Count);
+
+        EnsurePageCount(set.RelicPages, relics.Count == 0 ? 0 : page + 1, StatPanelType.PlayerStats, $"BSM_T{set.Slot}_Scrolls", null);
+        foreach (var (row, onPage, y) in placed)
+        {
+            var panel = set.RelicPages[onPage];
+            if (row.parent != panel.transform) row.SetParent(panel.transform, false);
+            row.anchorMin = row.anchorMax = new Vector2(0f, 1f);
+            row.pivot = new Vector2(0f, 1f);
+            row.anchoredPosition = new Vector2(0f, -y);
+        }
+    }
+
+    /// <summary>
     /// Grows the page list by cloning the player panel while it is inactive, removing every child
     /// and layout group to leave an empty page placed at the spells panel's position, and tagging
     /// it with the page type. Each new page goes right after the spells panel, ahead of earlier
@@ -1625,6 +1864,76 @@ internal static partial class Pages
             return a.OwnerClientId.CompareTo(b.OwnerClientId);
         });
         return players;
+    }
+
+    /// <summary>
+    /// With Party wanted and at least two players, keeps one page: a header row with each player's
+    /// name (and portrait, with Show Portraits on), then a row for each stat row of your stats
+    /// panel, a column a player holding that player's text for the stat, coloured as its soft cap
+    /// says. The rows are rebuilt when the number of players changes, and refreshed otherwise.
+    /// Not wanted, or alone, the page goes.
+    /// </summary>
+    static void UpdatePartyPage(bool wanted)
+    {
+        var players = wanted ? PartyPlayers() : [];
+        var statRows = new List<PlayerStatEntry>();
+        for (int i = 0; i < _playerPanel.transform.childCount; i++)
+        {
+            var child = _playerPanel.transform.GetChild(i);
+            var entry = child.GetComponent<PlayerStatEntry>();
+            if (entry != null && child.gameObject.activeSelf) statRows.Add(entry);
+        }
+
+        bool rebuild = players.Count != _partyColumns || PartyRows.Count != statRows.Count + 1
+            || PartyRows.Exists(r => r == null);
+        if (rebuild)
+        {
+            foreach (var row in PartyRows)
+                if (row != null) Object.Destroy(row.gameObject);
+            PartyRows.Clear();
+            _partyColumns = -1;
+        }
+        if (players.Count < 2 || statRows.Count == 0)
+        {
+            EnsurePageCount(PartyPages, 0, StatPanelType.PlayerStats, "BSM_Party", null);
+            return;
+        }
+
+        EnsurePageCount(PartyPages, 1, StatPanelType.PlayerStats, "BSM_Party", null);
+        var page = PartyPages[0].transform;
+        if (rebuild)
+        {
+            PartyRows.Add(MakePartyRow(page, statRows[0].transform, players.Count, 0));
+            for (int i = 0; i < statRows.Count; i++)
+                PartyRows.Add(MakePartyRow(page, statRows[i].transform, players.Count, i + 1));
+            _partyColumns = players.Count;
+        }
+
+        var texts = players.ConvertAll(p => p.Stats.GetPlayerStats());
+        for (int p = 0; p < players.Count; p++)
+        {
+            var name = FindText(PartyRows[0], $"BSM_Col_{p}");
+            if (name != null) name.text = Name(players[p]);
+            var portrait = PartyRows[0].Find($"BSM_Portrait_{p}")?.GetComponent<Image>();
+            if (portrait == null) continue;
+            portrait.sprite = players[p].WizardPortrait;
+            portrait.enabled = BetterStatsMenuMod.Portraits.Value && portrait.sprite != null;
+        }
+        for (int i = 0; i < statRows.Count; i++)
+        {
+            var row = PartyRows[i + 1];
+            var stat = statRows[i].GetStat();
+            var label = FindText(row, "Stat_Text");
+            var source = FindText(statRows[i].transform, "Stat_Text");
+            if (label != null && source != null) label.text = source.text;
+            for (int p = 0; p < players.Count; p++)
+            {
+                var cell = FindText(row, $"BSM_Col_{p}");
+                if (cell == null) continue;
+                cell.text = texts[p] != null && texts[p].TryGetValue(stat, out var text) ? text : "-";
+                cell.color = SoftCapsFeature.ColorFor(stat, cell.text, _partyValueColor);
+            }
+        }
     }
 
     /// <summary>
