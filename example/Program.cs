@@ -85,11 +85,14 @@ public static class Program
         bob.Artifacts.Add(ArtifactType.ScrollOfFury, 1, 10);
     }
 
-    /// <summary>Presses a control and runs a second of frames.</summary>
+    /// <summary>
+    /// Presses a control and runs frames until the mod has refreshed the pages it opened: up to a
+    /// second for its closed-overlay timer, then its half-second refresh.
+    /// </summary>
     public static void Hold(string path)
     {
         InputState.Press(path);
-        Engine.Run(1f);
+        Engine.Run(1.6f);
     }
 
     public static void Release(string path)
@@ -109,21 +112,28 @@ public static class Program
 
     public static string Title() => Game.Shower.navigator.panelTitleLocalizer.GetComponent<TMP_Text>().text;
 
-    /// <summary>Prints every page of the menu showing, stepping with the next-page key.</summary>
+    /// <summary>Prints every page of the menu showing.</summary>
     public static void PrintMenu()
     {
-        var navigator = Game.Shower.navigator;
-        if (!Game.Shower.IsShown)
+        if (!Game.Shower.IsShown) Console.WriteLine("(the overlay is closed)");
+        foreach (var (title, lines) in ReadMenu())
         {
-            Console.WriteLine("(the overlay is closed)");
-            return;
+            Console.WriteLine("-- " + title + " --");
+            foreach (var line in lines) Console.WriteLine("   " + line);
         }
-        for (int i = 0; i < navigator.statPanels.Count; i++)
+    }
+
+    /// <summary>Each page of the menu showing, its title and lines, stepping with the next-page key.</summary>
+    public static List<(string Title, List<string> Lines)> ReadMenu()
+    {
+        var pages = new List<(string, List<string>)>();
+        var navigator = Game.Shower.navigator;
+        for (int i = 0; Game.Shower.IsShown && i < navigator.statPanels.Count; i++)
         {
-            Console.WriteLine("-- " + Title() + " --");
-            foreach (var line in Lines(navigator.currentPanel.transform)) Console.WriteLine("   " + line);
+            pages.Add((Title(), Lines(navigator.currentPanel.transform).ToList()));
             Tap(NextKey);
         }
+        return pages;
     }
 
     /// <summary>

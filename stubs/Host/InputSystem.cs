@@ -140,9 +140,19 @@ namespace UnityEngine.InputSystem
             _pressedThisFrame = down && !_down;
             _releasedThisFrame = !down && _down;
             _down = down;
-            var context = new CallbackContext { action = this };
-            if (_pressedThisFrame) { started?.Invoke(context); performed?.Invoke(context); }
-            if (_releasedThisFrame) canceled?.Invoke(context);
+            if (_pressedThisFrame) { Raise(started); Raise(performed); }
+            if (_releasedThisFrame) Raise(canceled);
+        }
+
+        /// <summary>A failing callback is logged and the others still run, as the input system does.</summary>
+        private void Raise(Action<CallbackContext> callbacks)
+        {
+            if (callbacks == null) return;
+            foreach (Action<CallbackContext> callback in callbacks.GetInvocationList())
+            {
+                try { callback(new CallbackContext { action = this }); }
+                catch (Exception e) { Debug.LogError(e); }
+            }
         }
     }
 

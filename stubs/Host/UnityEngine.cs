@@ -98,6 +98,11 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode { None, InstanceID }
 
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
     /// <summary>The engine's frame loop, run by the host.</summary>
     public static class Engine
     {
@@ -336,13 +341,17 @@ namespace UnityEngine
         public Component() { }
         public Component(IntPtr pointer) : base(pointer) { }
 
-        public GameObject gameObject => Owner;
-        public Transform transform => Owner.transform;
-        public override string name { get => Owner.name; set => Owner.name = value; }
-        public T GetComponent<T>() => Owner.GetComponent<T>();
-        public T[] GetComponents<T>() => Owner.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => Owner.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Owner.GetComponentsInChildren<T>(includeInactive);
+        /// <summary>As in Unity, a destroyed component can't be used.</summary>
+        private GameObject Alive => !Destroyed ? Owner
+            : throw new MissingReferenceException($"The object of type '{GetType().Name}' has been destroyed but you are still trying to access it.");
+
+        public GameObject gameObject => Alive;
+        public Transform transform => Alive.transform;
+        public override string name { get => Alive.name; set => Alive.name = value; }
+        public T GetComponent<T>() => Alive.GetComponent<T>();
+        public T[] GetComponents<T>() => Alive.GetComponents<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => Alive.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Alive.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Behaviour : Component
