@@ -221,9 +221,6 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-            => Bind(section, key, defaultValue, new ConfigDescription(description));
-
         private void SetQuietly(ConfigEntryBase entry, string text)
         {
             bool save = SaveOnConfigSet;
@@ -310,9 +307,7 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) => SourceName = sourceName;
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

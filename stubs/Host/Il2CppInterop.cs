@@ -59,7 +59,6 @@ namespace Il2CppInterop.Runtime.Injection
     {
         internal static readonly HashSet<Type> Registered = new HashSet<Type>();
         public static void RegisterTypeInIl2Cpp<T>() where T : class => Registered.Add(typeof(T));
-        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class => Registered.Contains(typeof(T));
     }
 }
 
@@ -87,10 +86,8 @@ namespace Il2CppSystem.Collections.Generic
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
         public void Insert(int index, T item) => _items.Insert(index, item);
-        public bool Remove(T item) => _items.Remove(item);
         public void RemoveAt(int index) => _items.RemoveAt(index);
         public void Clear() => _items.Clear();
-        public bool Contains(T item) => _items.Contains(item);
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         object IRemappable.Remapped(Func<object, object> map) => new List<T>(_items.ConvertAll(i => (T)map(i)));
@@ -103,9 +100,7 @@ namespace Il2CppSystem.Collections.Generic
         public override int Count => _items.Count;
         public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
         public void Add(TKey key, TValue value) => _items.Add(key, value);
-        public bool ContainsKey(TKey key) => _items.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
-        public IEnumerable<TKey> Keys => _items.Keys;
         public IEnumerator<System.Collections.Generic.KeyValuePair<TKey, TValue>> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -14,7 +14,7 @@ namespace UnityEngine.InputSystem
 {
     public class InputControl : Il2CppObjectBase
     {
-        internal bool Down, WasDown, PressedThisFrame, ReleasedThisFrame;
+        internal bool Down, WasDown, PressedThisFrame;
         public string path { get; }
         public string name { get; }
         public string displayName { get; }
@@ -25,7 +25,6 @@ namespace UnityEngine.InputSystem
 
         public bool IsPressed() => Down;
         public bool wasPressedThisFrame => PressedThisFrame;
-        public bool wasReleasedThisFrame => ReleasedThisFrame;
     }
 
     public static class InputSystem
@@ -73,7 +72,6 @@ namespace UnityEngine.InputSystem
             foreach (var c in Controls.Values)
             {
                 c.PressedThisFrame = c.Down && !c.WasDown;
-                c.ReleasedThisFrame = !c.Down && c.WasDown;
                 c.WasDown = c.Down;
             }
             foreach (var action in Actions.ToArray()) action.UpdateState();
@@ -101,7 +99,6 @@ namespace UnityEngine.InputSystem
         public struct CallbackContext
         {
             public InputAction action { get; internal set; }
-            public bool ReadValueAsButton() => action?.IsPressed() == true;
         }
 
         private readonly List<InputBinding> _bindings = new();
@@ -120,19 +117,8 @@ namespace UnityEngine.InputSystem
         public IReadOnlyList<InputControl> controls =>
             _bindings.Select(b => InputSystem.FindControl(b.effectivePath)).Where(c => c != null).Distinct().ToList();
 
-        public void ApplyBindingOverride(int bindingIndex, string path)
-        {
-            var b = _bindings[bindingIndex];
-            b.overridePath = path;
-            _bindings[bindingIndex] = b;
-        }
-
         public void Enable() { if (!enabled) { enabled = true; InputSystem.Actions.Add(this); } }
-        public void Disable() { enabled = false; _down = false; InputSystem.Actions.Remove(this); }
-
-        public bool IsPressed() => enabled && _down;
         public bool WasPressedThisFrame() => enabled && _pressedThisFrame;
-        public bool WasReleasedThisFrame() => enabled && _releasedThisFrame;
 
         internal void UpdateState()
         {

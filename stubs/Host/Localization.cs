@@ -17,8 +17,6 @@ namespace UnityEngine.Localization
     {
         public TableReference TableReference;
         public TableEntryReference TableEntryReference;
-        public LocalizedString() { }
-        public LocalizedString(TableReference table, TableEntryReference entry) { TableReference = table; TableEntryReference = entry; }
         public string GetLocalizedString()
             => LocalizationSettings.StringDatabase.GetLocalizedString(TableReference, TableEntryReference);
     }

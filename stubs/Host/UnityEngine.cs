@@ -85,14 +85,10 @@ namespace UnityEngine
     {
         public static float unscaledTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float deltaTime => Engine.FrameTime * timeScale;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Unity warning] " + message);
         public static void LogError(object message) => Console.Error.WriteLine("[Unity error] " + message);
     }
 
@@ -112,7 +108,6 @@ namespace UnityEngine
         /// <summary>One frame: time moves on, input updates, every active MonoBehaviour updates.</summary>
         public static void Frame()
         {
-            Time.frameCount++;
             Time.unscaledTime += FrameTime;
             UnityEngine.InputSystem.InputSystem.Update();
             foreach (var behaviour in Object.All<MonoBehaviour>(false))
@@ -318,7 +313,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         /// <summary>Depth first, this object first; inactive objects only when asked for.</summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -350,7 +344,6 @@ namespace UnityEngine
         public override string name { get => Alive.name; set => Alive.name = value; }
         public T GetComponent<T>() => Alive.GetComponent<T>();
         public T[] GetComponents<T>() => Alive.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => Alive.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Alive.GetComponentsInChildren<T>(includeInactive);
     }
 
@@ -421,7 +414,6 @@ namespace UnityEngine
             Parent.Children.Insert(Math.Clamp(index, 0, Parent.Children.Count), this);
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
     }
 
@@ -472,7 +464,6 @@ namespace UnityEngine.Events
     {
         private readonly System.Collections.Generic.List<UnityAction> _listeners = new();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (var l in _listeners.ToArray()) l.Invoke(); }
         object IRemappable.Remapped(Func<object, object> map) => Activator.CreateInstance(GetType());
     }
@@ -491,7 +482,6 @@ namespace UnityEngine.SceneManagement
         public bool IsValid() => SceneManager.Loaded.ContainsKey(Handle);
         public string name => SceneManager.Loaded.TryGetValue(Handle, out var s) ? s.Name : null;
         public int buildIndex => SceneManager.Loaded.TryGetValue(Handle, out var s) ? s.BuildIndex : -1;
-        public bool isLoaded => IsValid();
     }
 
     public static class SceneManager
@@ -507,9 +497,6 @@ namespace UnityEngine.SceneManagement
 
         public static UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static UnityAction<Scene> sceneUnloaded;
-
-        public static int sceneCount => Loaded.Count - 1;
-        public static Scene GetActiveScene() => new Scene(ActiveHandle);
 
         /// <summary>
         /// Makes a new empty scene the active one and raises sceneLoaded; the caller builds its
