@@ -426,8 +426,11 @@ internal static partial class Pages
         }
         for (int i = 0; i < list.Count; i++)
         {
+            // A page this refresh just dropped is no longer listed as ours but is only destroyed
+            // at the end of the frame, so the BSM_ prefix every page of ours carries rules it out.
             var panel = list[i];
-            if (panel == null || panel.Pointer == _playerPanel.Pointer || panel.Pointer == _spellsPanel.Pointer || IsOurs(panel)) continue;
+            if (panel == null || panel.Pointer == _playerPanel.Pointer || panel.Pointer == _spellsPanel.Pointer
+                || IsOurs(panel) || panel.name.StartsWith("BSM_")) continue;
             ordered.Add(panel);
         }
 
