@@ -1059,8 +1059,7 @@ internal static partial class Pages
         }
 
         var placed = new List<(SpellStatsEntry entry, int page, float top)>();
-        int page = 0;
-        float top = 0f;
+        var at = (page: 0, next: 0f);
         foreach (var entry in entries)
         {
             spells.TryGetValue(entry.spellType, out var spell);
@@ -1069,17 +1068,11 @@ internal static partial class Pages
             var time = entry.transform.Find("Time")?.GetComponent<RectTransform>();
             if (time != null) rt.sizeDelta = new Vector2(rt.sizeDelta.x, -time.anchoredPosition.y + (slots + 2) * LineStep);
 
-            float height = rt.sizeDelta.y;
-            if (top > 0f && top + height > PageHeight)
-            {
-                page++;
-                top = 0f;
-            }
+            var (page, top) = Place(ref at, rt.sizeDelta.y, BlockGap);
             placed.Add((entry, page, top));
-            top += height + BlockGap;
         }
 
-        EnsurePageCount(set.SpellPages, page, StatPanelType.SpellStats, $"BSM_T{set.Slot}_Spells", set.Spells);
+        EnsurePageCount(set.SpellPages, at.page, StatPanelType.SpellStats, $"BSM_T{set.Slot}_Spells", set.Spells);
         foreach (var (entry, onPage, y) in placed)
         {
             var panel = onPage == 0 ? set.Spells : set.SpellPages[onPage - 1];
@@ -1087,6 +1080,18 @@ internal static partial class Pages
             var rt = entry.GetComponent<RectTransform>();
             rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, -y);
         }
+    }
+
+    /// <summary>
+    /// Where the next block of this height goes: below the last one with gap between them, or at
+    /// the top of the next page when it would pass PageHeight (a block alone on a page stays).
+    /// </summary>
+    static (int page, float top) Place(ref (int page, float next) at, float height, float gap)
+    {
+        if (at.next > 0f && at.next + height > PageHeight) at = (at.page + 1, 0f);
+        var place = (at.page, at.next);
+        at.next += height + gap;
+        return place;
     }
 
     /// <summary>
@@ -1561,23 +1566,17 @@ internal static partial class Pages
         var relics = wanted && template != null ? RelicsOf(set.Id) : [];
 
         var placed = new List<(RectTransform row, int page, float top)>();
-        int page = 0;
-        float top = 0f;
+        var at = (page: 0, next: 0f);
         for (int i = 0; i < relics.Count; i++)
         {
             var relic = relics[i];
             var (row, height) = RelicRow(set, i, template, relic.ArtifactIcon, Localize(relic.ArtifactName), Describe(relic));
-            if (top > 0f && top + height > PageHeight)
-            {
-                page++;
-                top = 0f;
-            }
+            var (page, top) = Place(ref at, height, RelicGap);
             placed.Add((row, page, top));
-            top += height + RelicGap;
         }
         HideRelicRowsFrom(set, relics.Count);
 
-        EnsurePageCount(set.RelicPages, relics.Count == 0 ? 0 : page + 1, StatPanelType.PlayerStats, $"BSM_T{set.Slot}_Scrolls", null);
+        EnsurePageCount(set.RelicPages, relics.Count == 0 ? 0 : at.page + 1, StatPanelType.PlayerStats, $"BSM_T{set.Slot}_Scrolls", null);
         foreach (var (row, onPage, y) in placed)
         {
             var panel = set.RelicPages[onPage];
