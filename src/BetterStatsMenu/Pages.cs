@@ -426,11 +426,8 @@ internal static partial class Pages
         }
         for (int i = 0; i < list.Count; i++)
         {
-            // A page this refresh just dropped is no longer listed as ours but is only destroyed
-            // at the end of the frame, so the BSM_ prefix every page of ours carries rules it out.
             var panel = list[i];
-            if (panel == null || panel.Pointer == _playerPanel.Pointer || panel.Pointer == _spellsPanel.Pointer
-                || IsOurs(panel) || panel.name.StartsWith("BSM_")) continue;
+            if (panel == null || panel.Pointer == _playerPanel.Pointer || panel.Pointer == _spellsPanel.Pointer || IsOurs(panel)) continue;
             ordered.Add(panel);
         }
 
@@ -1638,6 +1635,11 @@ internal static partial class Pages
             // If the navigator is on the page being removed, it first moves to the player panel.
             if (_navigator.currentPanel != null && _navigator.currentPanel.Pointer == page.Pointer)
                 _navigator.ShowPanel(_playerPanel);
+            // It leaves the navigator's list at once, since it is only destroyed at the end of the
+            // frame and would otherwise pass for one of the game's own panels until then.
+            var listed = _navigator.statPanels;
+            for (int i = listed.Count - 1; i >= 0; i--)
+                if (listed[i] != null && listed[i].Pointer == page.Pointer) listed.RemoveAt(i);
             Object.Destroy(page.gameObject);
         }
     }

@@ -423,7 +423,6 @@ public static class Game
     };
 
     public static StatPanelShower Shower { get; private set; }
-    public static InputActionAsset Controls { get; private set; }
 
     /// <summary>A sprite asset by name, made on first use.</summary>
     public static Sprite SpriteNamed(string name)
@@ -512,7 +511,7 @@ public static class Game
         navigator.statPanels.Add(spells);
         navigator.currentPanel = player;
 
-        var controls = Controls = new InputActionAsset { name = "GameControls" };
+        var controls = new InputActionAsset { name = "GameControls" };
         var show = controls.AddAction("Gameplay/ShowStats", "<Keyboard>/leftShift", "<Gamepad>/leftShoulder");
         var next = controls.AddAction("UI/NextStatCategory", "<Keyboard>/e", "<Gamepad>/rightShoulder");
         controls.AddAction("UI/PreviousStatCategory", "<Keyboard>/q", "<Gamepad>/leftShoulder");
