@@ -192,6 +192,7 @@ public class MenusTests
         var bob = Page(pages, "Bob's Stats");
         Assert.Equal("<icon_stat_damage> DPS 80", bob[0]);
         Assert.Contains("<icon_stat_stamina> Stamina 30<alpha=#99>/25", bob);
+        Assert.Contains("<icon_stat_castspeed> Cast Speed 0%", bob);
         Assert.Contains("Range 16m <alpha=#99>(+4) <icon_spell_stat_range>", Page(pages, "Bob's Spell Stats"));
         Assert.Contains("Homing <icon_augment>", Page(pages, "Bob's Spell Stats"));
         Assert.Equal("<icon_scrolloffury> Scroll of Fury Deal 10% more damage. <alpha=#99>(now: 1)", Page(pages, "Bob's Scrolls")[0]);

@@ -153,6 +153,24 @@ public class PagesTests
             Assert.DoesNotContain("Spell Stats 2/2", titles);
             Assert.Equal(panels - 1, Game.Shower.navigator.statPanels.Count);
         }));
+
+        // With two more spells the extra page that goes holds two entries; when it comes back they
+        // are still in the game's order.
+        var spells = Player("Merlin").Stats.Spells;
+        spells.Add(new SpellAttributes(SpellType.ChainLightning).With(StatType.Damage, 60).With(StatType.CastSpeed, 2));
+        spells.Add(new SpellAttributes(SpellType.ArcaneOrb).With(StatType.Damage, 200).With(StatType.CastSpeed, 0.4f));
+        string[] names = { "Fireball", "Frost Nova", "Chain Lightning", "Arcane Orb" };
+        string[] Order() => Menu(Program.StatsKey).Where(p => p.Title.StartsWith("Spell Stats")).SelectMany(p => p.Lines).Where(names.Contains).ToArray();
+        try
+        {
+            Assert.Equal(names, Order());
+            With(BetterStatsMenuMod.SpellAugments, false, () =>
+            {
+                With(BetterStatsMenuMod.SpellLines, false, () => Assert.Equal(names, Order()));
+                Assert.Equal(names, Order());
+            });
+        }
+        finally { spells.RemoveRange(2, 2); }
     }
 
     [Fact]

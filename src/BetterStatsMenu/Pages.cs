@@ -9,6 +9,7 @@
  */
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -1037,7 +1038,7 @@ internal static partial class Pages
     /// Fills the stat lines of every spell entry of the set, on its spells panel and its extra
     /// pages, and grows each entry down to the bottom of its last line slot (one line step below
     /// its Time row when it has none, as the game lays it out). The entries are laid top to bottom
-    /// with BlockGap between them; one that would pass PageHeight starts the next page. The extra
+    /// in the order of the game's spells, with BlockGap between them; one that would pass PageHeight starts the next page. The extra
     /// pages are made or removed to match, and each entry is moved onto its page and placed.
     /// </summary>
     static void UpdateSpellPages(PlayerSet set, Dictionary<SpellType, CachedSpellStat> spells, IPlayerStats stats)
@@ -1054,6 +1055,10 @@ internal static partial class Pages
                 if (entry != null && entry.gameObject.activeSelf) entries.Add(entry);
             }
         }
+        // Laid out in the game's spell order, not child order: a removed page's entries come back
+        // to the spells panel last first.
+        var order = new List<SpellType>(spells.Keys);
+        entries = entries.OrderBy(e => order.IndexOf(e.spellType)).ToList();
 
         var placed = new List<(SpellStatsEntry entry, int page, float top)>();
         var at = (page: 0, next: 0f);
@@ -1074,6 +1079,8 @@ internal static partial class Pages
         {
             var panel = onPage == 0 ? set.Spells : set.SpellPages[onPage - 1];
             if (entry.transform.parent != panel.transform) entry.transform.SetParent(panel.transform, false);
+            // Last in the panel, so its children stand in the order they are laid out.
+            entry.transform.SetSiblingIndex(panel.transform.childCount - 1);
             var rt = entry.GetComponent<RectTransform>();
             rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, -y);
         }

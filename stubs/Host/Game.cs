@@ -133,8 +133,13 @@ public class PlayerStats : IPlayerStats
 
     public Dictionary<StatType, string> GetPlayerStats()
     {
+        // Every player has a value for every row of the stats panel: 0 where the host set none.
         var texts = new Dictionary<StatType, string>();
-        foreach (var (type, value) in Values) texts[type] = GameFormat.Player(type, value);
+        foreach (var type in Game.PlayerRows)
+        {
+            Values.TryGetValue(type, out var value);
+            texts[type] = GameFormat.Player(type, value);
+        }
         return texts;
     }
 
