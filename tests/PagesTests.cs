@@ -75,7 +75,7 @@ public class PagesTests
         Assert.Contains("<icon_stat_endurance> Endurance 40%<alpha=#99>/80%", stats);
         Assert.Contains("<icon_stat_damage> Damage 15%", stats);
 
-        var stamina = Row(StatType.Stamina);
+        var stamina = Entry(StatType.Stamina).valueText;
         Assert.Equal(Color.Lerp(Color.white, new Color(1f, 0.42f, 0.38f), 0.6f), stamina.color);
 
         var player = Player("Merlin");
@@ -91,13 +91,13 @@ public class PagesTests
             Assert.Contains("<icon_stat_power> Power 38", Page(Menu(Program.StatsKey), "Your Stats")));
     }
 
-    private static TMP_Text Row(StatType type)
-        => Game.Shower.playerStatsPanel.GetComponentsInChildren<PlayerStatEntry>(true).First(e => e.GetStat() == type).valueText;
+    private static PlayerStatEntry Entry(StatType type)
+        => Game.Shower.playerStatsPanel.GetComponentsInChildren<PlayerStatEntry>(true).First(e => e.GetStat() == type);
 
     [Fact]
     public void CapThresholdAndPercentSuffix()
     {
-        var entry = Game.Shower.playerStatsPanel.GetComponentsInChildren<PlayerStatEntry>(true).First(e => e.GetStat() == StatType.Power);
+        var entry = Entry(StatType.Power);
         var icon = entry.statIcon.sprite;
         try
         {

@@ -1038,8 +1038,9 @@ internal static partial class Pages
     /// Fills the stat lines of every spell entry of the set, on its spells panel and its extra
     /// pages, and grows each entry down to the bottom of its last line slot (one line step below
     /// its Time row when it has none, as the game lays it out). The entries are laid top to bottom
-    /// in the order of the game's spells, with BlockGap between them; one that would pass PageHeight starts the next page. The extra
-    /// pages are made or removed to match, and each entry is moved onto its page and placed.
+    /// in the order of the game's spells, with BlockGap between them; one that would pass
+    /// PageHeight starts the next page. The extra pages are made or removed to match, and each
+    /// entry is moved onto its page, last among its children, and placed.
     /// </summary>
     static void UpdateSpellPages(PlayerSet set, Dictionary<SpellType, CachedSpellStat> spells, IPlayerStats stats)
     {
