@@ -224,7 +224,8 @@ public class PagesTests
             var portrait = TitleText.transform.Find("BSM_Portrait");
             Assert.True(portrait.gameObject.activeSelf);
             Assert.Equal("portrait_merlin", portrait.GetComponent<UnityEngine.UI.Image>().sprite.name);
-            Assert.NotNull(portrait.Find("Stroke_Image/Glow_Image"));
+            var stroke = (RectTransform)portrait.Find("Stroke_Image");
+            Assert.Equal(stroke.rect.width - 1f, ((RectTransform)portrait.Find("Glow_Image")).rect.width);
             Assert.Equal(88f, TitleText.margin.x);
 
             while (TitleText.text != "Party Stats") Program.Tap(Program.NextKey);

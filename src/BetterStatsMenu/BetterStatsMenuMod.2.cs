@@ -2,7 +2,7 @@ using System;
 using MelonLoader;
 using UnityEngine;
 
-namespace BetterStatsMenu;
+namespace BetterStatsMenu.Legacy;
 
 /// <summary>
 /// Extra tabs for the pause menu's stats: your stats (with soft caps), the spells and their stats (with icons and

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using BrigadeModMenu;
 
-namespace BetterStatsMenu;
+namespace BetterStatsMenu.Legacy;
 
 internal static class MenuPage
 {

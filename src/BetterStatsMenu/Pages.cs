@@ -1825,7 +1825,7 @@ internal static partial class Pages
         if (glowSprite == null) return;
 
         var glow = new GameObject("Glow_Image").AddComponent<Image>();
-        glow.rectTransform.SetParent(image.rectTransform, false);
+        glow.rectTransform.SetParent(picture, false);
         glow.rectTransform.anchorMin = Vector2.zero;
         glow.rectTransform.anchorMax = Vector2.one;
         glow.rectTransform.sizeDelta = new Vector2(grow - 1f, grow - 1f);

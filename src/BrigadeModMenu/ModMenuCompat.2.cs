@@ -1,7 +1,7 @@
 using System;
 using MelonLoader;
 
-namespace BrigadeModMenu;
+namespace BrigadeModMenu.Legacy;
 
 public static class ModMenuCompat
 {

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the BrigadeModMenu settings-menu mod: pages that keep their rows (headers, setting
  * entries bound to their config entry, lists of buttons, notes, order lists, text fields,
- * buttons) so a host can print them and act on them, hidden categories, keybinds that read the
+ * buttons, choices) so a host can print them and act on them, hidden categories, keybinds that read the
  * input system (and read as up while suspended), and its translator, Lang, which a host may give a
  * translation table. Nothing is drawn.
  */
@@ -28,9 +28,12 @@ namespace BrigadeModMenu
         }
 
         public static void HideCategory(string identifier) => HiddenCategories.Add(identifier);
+
+        /// <summary>Rows read their values whenever they are printed, so there is nothing to redraw.</summary>
+        public static void Refresh() { }
     }
 
-    public enum RowKind { Header, Entry, List, Note, OrderList, TextField, Button }
+    public enum RowKind { Header, Entry, List, Note, OrderList, TextField, Button, Choice }
 
     public sealed class ListEntry
     {
@@ -66,6 +69,7 @@ namespace BrigadeModMenu
         internal Action<int, bool> OnTick;
         internal Func<string> Current;
         internal Action<string> OnText;
+        internal Action<int> OnPick;
         internal Action OnClick;
         internal bool Danger;
         internal int MaxLength;
@@ -83,6 +87,7 @@ namespace BrigadeModMenu
             RowKind.Note => "(" + Title + ")",
             RowKind.OrderList => string.Join("\n", Order().Select((e, i) => $"{i + 1}. [{(e.On ? "x" : " ")}] {e.Label}")),
             RowKind.TextField => Title + ": [" + Current() + "]",
+            RowKind.Choice => Title + ": " + Current(),
             _ => "[" + Title + "]" + (Danger ? " (!)" : ""),
         };
 
@@ -98,6 +103,7 @@ namespace BrigadeModMenu
         public void Type(string text) => OnText(text != null && text.Length > MaxLength ? text.Substring(0, MaxLength) : text);
         public void Drag(int from, int to) => OnMove(from, to);
         public void Tick(int index, bool on) => OnTick(index, on);
+        public void Pick(int index) => OnPick(index);
     }
 
     public sealed class Page
@@ -123,6 +129,9 @@ namespace BrigadeModMenu
         public Page Button(Func<string> label, Action onClick, bool danger = false)
             => Add(new Row { Kind = RowKind.Button, Label = label, OnClick = onClick, Danger = danger });
         public Page Button(string label, Action onClick) => Button(() => label, onClick);
+        /// <summary>A row picking one of <paramref name="options"/>; the player's pick goes to set as its index.</summary>
+        public Page Choice(string label, List<string> options, Func<int> get, Action<int> set, int defaultIndex)
+            => Add(new Row { Kind = RowKind.Choice, Label = () => label, Current = () => options[get()], OnPick = set });
     }
 
     /// <summary>A mod's hotkey: a keyboard path and a gamepad path, either may be empty.</summary>
