@@ -196,7 +196,16 @@ public class MenusTests
         Assert.Contains("Range 16m <alpha=#99>(+4) <icon_spell_stat_range>", Page(pages, "Bob's Spell Stats"));
         Assert.Contains("Homing <icon_augment>", Page(pages, "Bob's Spell Stats"));
         Assert.Equal("<icon_scrolloffury> Scroll of Fury Deal 10% more damage. <alpha=#99>(now: 1)", Page(pages, "Bob's Scrolls")[0]);
+        // Alice's Stamina (12) is under its cap, though yours, copied for her page, is at it.
+        var alice = Resources.FindObjectsOfTypeAll<StatPanel_Player>().First(p => p.name == "BSM_T2_Stats");
+        Assert.Equal(Color.white, alice.GetComponentsInChildren<PlayerStatEntry>(true).First(e => e.GetStat() == StatType.Stamina).valueText.color);
         Assert.Equal(mine, Text(Menu(Program.StatsKey)));
+
+        // Cid, ahead of Bob, leaves: Bob and Alice move up a slot and are each shown once.
+        var cid = Game.AddPlayer("Cid", 0, false);
+        try { Menu(Program.TeammatesKey); }
+        finally { Object.Destroy(cid.gameObject); Engine.Frame(); }
+        Assert.Equal(TeammatePages, Menu(Program.TeammatesKey).Select(p => p.Title));
     }
 
     [Fact]

@@ -194,9 +194,11 @@ internal static partial class Pages
         for (int i = 1; i <= 3; i++)
         {
             // Teammate i is team[i - 1], so with only two teammates slot 3 gets no identity and is
-            // skipped, keeping whatever it showed before.
+            // skipped. Its old identity is dropped, so a teammate who moved up a slot when another
+            // left is not shown twice.
             bool wanted = menu.Has(Menus.KindFor(i, 0)) || menu.Has(Menus.KindFor(i, 1)) || menu.Has(Menus.KindFor(i, 2));
             var id = i <= team.Count ? team[i - 1] : null;
+            if (id == null && Sets[i] != null) Sets[i].Id = null;
             if (!wanted || id == null || id.Stats is null) continue;
 
             var set = Set(i);
@@ -973,6 +975,13 @@ internal static partial class Pages
         // Looked up inside the clone, since a DPS row already on the local stats panel is copied
         // along with it.
         set.TotalDps = set.Stats.transform.Find("BSM_TotalDps")?.GetComponent<RectTransform>();
+        // The copied value texts may carry your rows' cap tint; they start from your rows' base
+        // colours, which the soft caps take as theirs.
+        var source = _playerPanel.GetComponentsInChildren<PlayerStatEntry>(true);
+        var copies = set.Stats.GetComponentsInChildren<PlayerStatEntry>(true);
+        for (int i = 0; i < source.Length && i < copies.Length; i++)
+            if (source[i].valueText != null && copies[i].valueText != null)
+                copies[i].valueText.color = SoftCapsFeature.NormalColor(source[i].valueText);
         return set.Built;
     }
 
