@@ -60,6 +60,10 @@ public sealed class Loaded
     public static GameplayPlayerIdentity Player(string name)
         => UnityEngine.Object.FindObjectsOfType<GameplayPlayerIdentity>().First(p => p.DisplayName == name);
 
+    /// <summary>The row of a stat on a stats panel, yours by default.</summary>
+    public static PlayerStatEntry Entry(StatType type, Component panel = null)
+        => (panel ?? Game.Shower.playerStatsPanel).GetComponentsInChildren<PlayerStatEntry>(true).First(e => e.GetStat() == type);
+
     public static TMP_Text TitleText => Game.Shower.navigator.panelTitleLocalizer.GetComponent<TMP_Text>();
 
     /// <summary>Sets a setting for the length of a test step and puts it back after.</summary>

@@ -198,7 +198,7 @@ public class MenusTests
         Assert.Equal("<icon_scrolloffury> Scroll of Fury Deal 10% more damage. <alpha=#99>(now: 1)", Page(pages, "Bob's Scrolls")[0]);
         // Alice's Stamina (12) is under its cap, though yours, copied for her page, is at it.
         var alice = Resources.FindObjectsOfTypeAll<StatPanel_Player>().First(p => p.name == "BSM_T2_Stats");
-        Assert.Equal(Color.white, alice.GetComponentsInChildren<PlayerStatEntry>(true).First(e => e.GetStat() == StatType.Stamina).valueText.color);
+        Assert.Equal(Color.white, Entry(StatType.Stamina, alice).valueText.color);
         Assert.Equal(mine, Text(Menu(Program.StatsKey)));
 
         // Cid, ahead of Bob, leaves: Bob and Alice move up a slot and are each shown once.

@@ -91,9 +91,6 @@ public class PagesTests
             Assert.Contains("<icon_stat_power> Power 38", Page(Menu(Program.StatsKey), "Your Stats")));
     }
 
-    private static PlayerStatEntry Entry(StatType type)
-        => Game.Shower.playerStatsPanel.GetComponentsInChildren<PlayerStatEntry>(true).First(e => e.GetStat() == type);
-
     [Fact]
     public void CapThresholdAndPercentSuffix()
     {

@@ -1,9 +1,9 @@
 /*
  * Stand-in for the BrigadeModMenu settings-menu mod: pages that keep their rows (headers, setting
  * entries bound to their config entry, lists of buttons, notes, order lists, text fields,
- * buttons, choices) so a host can print them and act on them, hidden categories, keybinds that read the
- * input system (and read as up while suspended), and its translator, Lang, which a host may give a
- * translation table. Nothing is drawn.
+ * buttons, choices) so a host can print them and act on them, hidden categories, keybinds that
+ * read the input system (and read as up while suspended), and its translator, Lang, which a host
+ * may give a translation table. Nothing is drawn.
  */
 using System;
 using System.Collections.Generic;
