@@ -19,7 +19,7 @@ using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
-namespace BetterStatsMenu
+namespace BetterStatsMenu.Legacy
 {
     internal static partial class Pages
     {
