@@ -34,8 +34,8 @@ internal static partial class Pages
     /// </summary>
     const float LineFont = 36;
     /// <summary>
-    /// Delay before the first timed refresh after a hotkey opens a menu, since Hotkeys has just
-    /// refreshed it.
+    /// Time between timed refreshes while the overlay shows; a menu a hotkey opens is refreshed at
+    /// once and waits this long for the next.
     /// </summary>
     const float RefreshEvery = 0.5f;
     const float IconSize = 36f;
@@ -164,7 +164,7 @@ internal static partial class Pages
             return;
         }
         if (Time.unscaledTime < _nextRefresh) return;
-        _nextRefresh = Time.unscaledTime + 0.5f;
+        _nextRefresh = Time.unscaledTime + RefreshEvery;
 
         Refresh(Active);
     }
@@ -490,7 +490,7 @@ internal static partial class Pages
     /// <summary>
     /// The cloned previous-page prompt and the input actions found by FindActions.
     /// </summary>
-    static GameObject _prevPicture;
+    static GameObject _prevPrompt;
     static InputAction _prevPage, _nextPage, _statsKey;
     static float _nextActionSearch;
 
@@ -505,7 +505,7 @@ internal static partial class Pages
         var shown = _navigator.nextPrompt;
         if (shown == null) return;
 
-        if (_prevPicture == null || _prevPicture.WasCollected) _prevPicture = MakePreviousPrompt(shown);
+        if (_prevPrompt == null || _prevPrompt.WasCollected) _prevPrompt = MakePreviousPrompt(shown);
 
         int panels = _navigator.statPanels?.Count ?? 0;
         // The next prompt's own action is preferred, falling back to the UI/NextStatCategory
@@ -513,9 +513,9 @@ internal static partial class Pages
         bool wantNext = panels > 1 && !ActionIsMenuKey(shown.action ?? _nextPage);
         bool wantPrev = panels > 1 && !ActionIsMenuKey(_prevPage);
         if (shown.gameObject.activeSelf != wantNext) shown.gameObject.SetActive(wantNext);
-        if (_prevPicture != null && _prevPicture.activeSelf != wantPrev) _prevPicture.SetActive(wantPrev);
+        if (_prevPrompt != null && _prevPrompt.activeSelf != wantPrev) _prevPrompt.SetActive(wantPrev);
 
-        if (_prevPicture != null && wantPrev) PlacePrevious(shown);
+        if (_prevPrompt != null && wantPrev) PlacePrevious(shown);
     }
 
     // The game's own prompt, copied and given its own button.
@@ -568,7 +568,7 @@ internal static partial class Pages
         if (parent != null && parent.GetComponent<HorizontalOrVerticalLayoutGroup>() != null) return;
 
         var n = next.GetComponent<RectTransform>();
-        var rt = _prevPicture.GetComponent<RectTransform>();
+        var rt = _prevPrompt.GetComponent<RectTransform>();
         if (n == null || rt == null) return;
         rt.anchorMin = n.anchorMin; rt.anchorMax = n.anchorMax;
         rt.pivot = n.pivot;
@@ -745,7 +745,7 @@ internal static partial class Pages
         for (int i = 0; i < Sets.Length; i++) Sets[i] = null;
         _holder = null;
         _portrait = null;
-        _prevPicture = null;
+        _prevPrompt = null;
         PartyPages.Clear();
         PartyRows.Clear();
         _partyColumns = -1;
@@ -1404,7 +1404,7 @@ internal static partial class Pages
         rt.SetParent(go.transform, false);
         rt.anchorMin = rt.anchorMax = new Vector2(0f, 0.5f);
         rt.pivot = new Vector2(0f, 0.5f);
-        rt.sizeDelta = new Vector2(36f, 36f);
+        rt.sizeDelta = new Vector2(IconSize, IconSize);
         rt.anchoredPosition = Vector2.zero;
         var image = rt.gameObject.AddComponent<Image>();
         image.preserveAspect = true;
@@ -1759,7 +1759,7 @@ internal static partial class Pages
                 if (current.Pointer == set.Spells.Pointer || spellPage > 0)
                 {
                     shownSet = set;
-                    string spellTitle = name == null ? Tr.T("Spell Stats") : Tr.F("{0}'s Spell Stats", new object[] { name });
+                    string spellTitle = name == null ? Tr.T("Spell Stats") : Tr.F("{0}'s Spell Stats", name);
                     if (spellPages > 1) text = $"{spellTitle} {spellPage + 1}/{spellPages}";
                     else if (name != null) text = spellTitle;
                     break;
@@ -1769,7 +1769,7 @@ internal static partial class Pages
                 if (relicPage >= 0)
                 {
                     shownSet = set;
-                    string relicTitle = name == null ? Tr.T("Scrolls") : Tr.F("{0}'s Scrolls", new object[] { name });
+                    string relicTitle = name == null ? Tr.T("Scrolls") : Tr.F("{0}'s Scrolls", name);
                     text = set.RelicPages.Count > 1 ? $"{relicTitle} {relicPage + 1}/{set.RelicPages.Count}" : relicTitle;
                     break;
                 }
@@ -1778,7 +1778,7 @@ internal static partial class Pages
                 if (current.Pointer == set.Stats.Pointer)
                 {
                     shownSet = set;
-                    if (name != null) text = Tr.F("{0}'s Stats", new object[] { name });
+                    if (name != null) text = Tr.F("{0}'s Stats", name);
                     break;
                 }
             }

@@ -176,7 +176,7 @@ namespace BetterStatsMenu.Legacy
             }
 
             if (Time.unscaledTime < _nextRefresh) return;
-            _nextRefresh = Time.unscaledTime + 0.5f;
+            _nextRefresh = Time.unscaledTime + RefreshEvery;
 
             var stats = _shower.playerStats;
             if (stats == null) return;
