@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using MelonLoader;
 using UnityEngine;
 
@@ -104,7 +105,7 @@ public class BetterStatsMenuMod : MelonMod
         Log.Msg("ready");
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private static void RegisterMenu()
     {
         MenuPage.Register();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BrigadeModMenu;
 
 namespace BetterStatsMenu.Legacy;
@@ -16,7 +17,7 @@ internal static class MenuPage
     /// <summary>
     /// Not inlined, so the BrigadeModMenu types are needed only when this runs.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     internal static void Register()
     {
         Menu.AddPage("BetterStatsMenu", "Better Stats Menu")
